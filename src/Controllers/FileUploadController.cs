@@ -97,7 +97,7 @@ internal class FileUploadController : BaseController
         foreach (string fileName in duplicatesDto.FileNames)
         {
             // One lookup per name, awaited in sequence. Duplicates come back in input order.
-            CmpTreeData? asset = await _cmpUploader
+            CmpAssetPostResultDto? asset = await _cmpUploader
                 .TryFindAssetByName(fileName, duplicatesDto.UploadDirectory);
 
             if (asset != null)

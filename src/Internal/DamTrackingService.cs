@@ -138,7 +138,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
                         await _damAssetTracker.UnTrackAsync<DefaultDamTrackingRequestResult?>(
                             removedItem.DamAssetId.ToString("N"),
                             damTrackingId.ToString("N"),
-                            parameters: null,
+                            extraData: null,
                             cancellationToken: cancellationToken);
 
                         await _damTrackingRepository.UntrackAssetAsync(damTrackingId, cancellationToken);

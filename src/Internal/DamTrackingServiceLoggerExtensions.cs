@@ -58,7 +58,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
             EventName = "EditUrlNotResolved",
             Message = "Skipping DAM tracking for content {ContentLink}: could not resolve an absolute CMS edit URL (resolved '{EditUrl}', UIOptions.EditUrl '{ConfiguredEditUrl}'). The lineage link would not be navigable from the DAM portal. Ensure that UIOptions.EditUrl is configured with an absolute host.",
             Level = LogLevel.Warning)]
-        public static partial void EditUrlNotResolved(this ILogger<DamTrackingService> logger, Core.ContentReference contentLink, Url editUrl, Uri? configuredEditUrl);
+        public static partial void EditUrlNotResolved(this ILogger<DamTrackingService> logger, ContentReference contentLink, Url editUrl, Uri? configuredEditUrl);
 
         /// <summary>
         /// Tracking is skipped when the content cannot be loaded, for example after it has been
@@ -69,7 +69,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
             EventName = "ContentNotFound",
             Message = "Skipping DAM tracking for content {ContentLink}: the content could not be loaded, it may have been deleted.",
             Level = LogLevel.Warning)]
-        public static partial void ContentNotFound(this ILogger<DamTrackingService> logger, Core.ContentReference contentLink);
+        public static partial void ContentNotFound(this ILogger<DamTrackingService> logger, ContentReference contentLink);
 
         /// <summary>
         /// Covers a track call that throws, with the exception attached.
@@ -79,7 +79,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
             EventName = "TrackFailed",
             Message = "Could not TRACK the asset with content link {ContentLink} and DAM asset ID {DamAssetId}.",
             Level = LogLevel.Error)]
-        public static partial void TrackFailed(this ILogger<DamTrackingService> logger, Exception exception, Core.ContentReference contentLink, Guid damAssetId);
+        public static partial void TrackFailed(this ILogger<DamTrackingService> logger, Exception exception, ContentReference contentLink, Guid damAssetId);
 
         /// <summary>
         /// Error level when the reply itself is null, while the two reply checks below are only
@@ -90,7 +90,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
             EventName = "TrackResponseMissing",
             Message = "Could not TRACK the asset with content link {ContentLink} and DAM asset ID {DamAssetId} because the DAM responded with a null response.",
             Level = LogLevel.Error)]
-        public static partial void TrackResponseMissing(this ILogger<DamTrackingService> logger, Core.ContentReference contentLink, Guid damAssetId);
+        public static partial void TrackResponseMissing(this ILogger<DamTrackingService> logger, ContentReference contentLink, Guid damAssetId);
 
         /// <summary>
         /// The reply is present, but its tracking ID is empty.
@@ -100,7 +100,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
             EventName = "TrackResponseHasEmptyTrackingId",
             Message = "Could not TRACK the asset with content link {ContentLink} and DAM asset ID {DamAssetId} because the DAM responded with an empty tracking ID.",
             Level = LogLevel.Warning)]
-        public static partial void TrackResponseHasEmptyTrackingId(this ILogger<DamTrackingService> logger, Core.ContentReference contentLink, Guid damAssetId);
+        public static partial void TrackResponseHasEmptyTrackingId(this ILogger<DamTrackingService> logger, ContentReference contentLink, Guid damAssetId);
 
         /// <summary>
         /// Unlike the empty case, the raw tracking ID string that was rejected is included in the
@@ -111,6 +111,6 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
             EventName = "TrackResponseHasInvalidTrackingId",
             Message = "Could not TRACK the asset with content link {ContentLink} and DAM asset ID {DamAssetId} because the DAM responded with the invalid tracking ID '{TrackingId}'.",
             Level = LogLevel.Warning)]
-        public static partial void TrackResponseHasInvalidTrackingId(this ILogger<DamTrackingService> logger, Core.ContentReference contentLink, Guid damAssetId, string trackingId);
+        public static partial void TrackResponseHasInvalidTrackingId(this ILogger<DamTrackingService> logger, ContentReference contentLink, Guid damAssetId, string trackingId);
     }
 }

@@ -1,5 +1,3 @@
-using EPiServer.Cms.UI.Shell;
-
 namespace EPiServer.Cms.DamIntegration.UI.Internal;
 
 /// <summary>

@@ -6,6 +6,9 @@ namespace EPiServer.Cms.DamIntegration.UI.Service;
 public enum TrackingOperationStatus
 {
     Success,
+    Tracked,
+    TooEarly,
+    Unauthorized,
     NotFound,
     Forbidden,
     RateLimited,

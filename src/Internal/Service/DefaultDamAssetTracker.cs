@@ -27,15 +27,4 @@ internal class DefaultDamAssetTracker : IDamAssetTracker
     {
         return await _damTrackingClient.UnTrack<T>(assetId, trackingId, extraData, cancellationToken: cancellationToken);
     }
-
-    /// <summary>
-    /// Wraps the untrack response in a TrackingOperationResult whose HadNoMatch is always false,
-    /// because the client response is passed on unchanged and is not inspected.
-    /// </summary>
-    public async Task<TrackingOperationResult<T>> UnTrackWithOutcomeAsync<T>(string assetId, string trackingId, object extraData,
-                                                                              CancellationToken cancellationToken = default)
-    {
-        var inner = await UnTrackAsync<T>(assetId, trackingId, extraData, cancellationToken);
-        return new TrackingOperationResult<T>(inner, HadNoMatch: false);
-    }
 }

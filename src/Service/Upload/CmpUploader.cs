@@ -64,7 +64,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Service.Upload
             // with or without one; the loop below picks the exact match.
             var path = $"assets?folder_id={folderId}&include_subfolder_assets=false&search_text={nameNoExt}";
             var result = await _cmpClient.SendAsync<AssetResponseDto?>(cmpClientOptions,
-                path, HttpMethod.Get);
+                path, HttpMethod.Get, null);
             if (result is { Data: not null })
             {
                 //CMP is root folder aware and will search in all folders.
@@ -152,7 +152,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Service.Upload
         private async Task<CmpUploadUrlDto?> GetUploadUrl(CmpClientOptions cmpClientOptions)
         {
             var cmpUploadUrlDto = await _cmpClient.SendAsync<CmpUploadUrlDto?>(cmpClientOptions,
-                "upload-url", HttpMethod.Get);
+                "upload-url", HttpMethod.Get, null);
             return cmpUploadUrlDto;
         }
 

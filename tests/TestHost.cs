@@ -1,0 +1,51 @@
+// Starts the module the way the example host does (AddCmsStandIn + AddDamUI + MapCmsStandIn), on the
+// example's seed data, in memory, with a database file of its own.
+using EPiServer.DependencyInjection;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace EPiServer.Cms.DamIntegration.UI.Tests;
+
+internal static class TestHost
+{
+    public static WebApplicationBuilder CreateBuilder(IDictionary<string, string?>? settings = null)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
+        builder.WebHost.UseTestServer();
+        builder.Host.UseDefaultServiceProvider(o => { o.ValidateScopes = true; o.ValidateOnBuild = true; });
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "example.appsettings.json"));
+        builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["ConnectionStrings:EPiServerDB"] = $"Data Source={Path.Combine(Path.GetTempPath(), $"dam-tests-{Guid.NewGuid():N}.sqlite")}",
+        });
+        if (settings is not null)
+        {
+            builder.Configuration.AddInMemoryCollection(settings);
+        }
+
+        builder.Services.AddCmsStandIn(builder.Configuration);
+        return builder;
+    }
+
+    public static async Task<WebApplication> StartAsync(IDictionary<string, string?>? settings = null)
+    {
+        var builder = CreateBuilder(settings);
+        builder.Services.AddDamUI();
+        var app = builder.Build();
+        app.MapCmsStandIn();
+        await app.StartAsync();
+        return app;
+    }
+
+    /// <summary>A Graph seed file in which the library source is not indexed.</summary>
+    public static string GraphSeedWithoutCmp()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"graph-{Guid.NewGuid():N}.json");
+        File.WriteAllText(path, """{ "Sources": [], "Items": {} }""");
+        return path;
+    }
+}
