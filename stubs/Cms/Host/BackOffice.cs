@@ -1,14 +1,13 @@
 // Stand-in for the CMS host's back-office UI: small endpoints under /EPiServer/standin/ that call the
-// module's extension points the way the host's UI would.
+// module's extension points the way the host's UI would. Each group of endpoints lives in a file of its own.
 using EPiServer.Notification;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace EPiServer.StandIn;
 
-public static class BackOffice
+public static partial class BackOffice
 {
     public static void MapBackOffice(this IEndpointRouteBuilder app)
     {
@@ -17,5 +16,15 @@ public static class BackOffice
         // The signed-in user's notifications.
         standIn.MapGet("/notifications", (HttpContext context, InMemoryNotifier notifier) =>
             notifier.ListFor(context.User.Identity!.Name!).Select(m => new { m.ChannelName, Sender = m.Sender?.UserName, m.Content }));
+
+        MapScheduledJobs(standIn);
+        MapMenuAndModule(standIn);
+        MapEditorExtensions(standIn);
     }
+
+    static partial void MapScheduledJobs(RouteGroupBuilder standIn);
+
+    static partial void MapMenuAndModule(RouteGroupBuilder standIn);
+
+    static partial void MapEditorExtensions(RouteGroupBuilder standIn);
 }
