@@ -1,0 +1,2 @@
+SELECT ContentLink, LanguageBranchID, DamAssetID, DamAssetTrackingID
+FROM tblDamAssetTracking

@@ -1,0 +1,2 @@
+SELECT COUNT(1) FROM tblDamAssetTracking
+WHERE ContentLink = @contentLink AND LanguageBranchID = @languageBranchId AND DamAssetID = @damAssetId

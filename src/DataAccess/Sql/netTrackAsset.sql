@@ -1,0 +1,2 @@
+INSERT INTO tblDamAssetTracking (ContentLink, LanguageBranchID, DamAssetID, DamAssetTrackingID)
+VALUES (@contentLink, @languageBranchId, @damAssetId, @damAssetTrackingId)

@@ -1,0 +1,2 @@
+DELETE FROM tblDamAssetTracking
+WHERE DamAssetTrackingID = @damAssetTrackingId
