@@ -82,7 +82,7 @@ public class InMemoryCms : IContentLoader, IContentTypeRepository, IContentModel
     }
 
     /// <summary>The content id of a source item, derived from its GUID.</summary>
-    public static int IdFor(Guid guid) => (BitConverter.ToInt32(guid.ToByteArray(), 0) & 0x7FFFFFFF) | 1;
+    public static int IdFor(Guid guid) => Math.Max(1, guid.GetHashCode() & 0x7FFFFFFF);
 
     // Content loading
 
