@@ -105,7 +105,7 @@ internal sealed class CmpClient : ICmpClient
 		}
 
 		// Authentication runs after the content is attached and before sending. The request must
-		// already carry its final method and URI, because the HMAC path signs them.
+		// already carry its final method, URI and content, because the HMAC path signs them.
 		await AuthenticateRequest(httpClient, tokenUrl, cmpClientOptions, request);
 
 		var response = await httpClient.SendAsync(request, cancellationToken);
@@ -206,8 +206,9 @@ internal sealed class CmpClient : ICmpClient
 
 	internal static async Task<string> GetHmacHeaderAsync(HttpRequestMessage request, HttpClient httpClient, string appKey, string secretKey)
 	{
-		await Task.CompletedTask;
-		var requestContentJsonString = string.Empty;
+		// The signed body is the request content as it will be sent; reading it buffers the content,
+		// so the bytes sent are the bytes signed.
+		var requestContentJsonString = request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync();
 		// A relative request URI is resolved against the client's base address, which may be the
 		// per-request override, so the signed path matches the path that is sent.
 		var absoluteUri = request.RequestUri?.IsAbsoluteUri ?? false
