@@ -81,8 +81,8 @@ public class InMemoryCms : IContentLoader, IContentTypeRepository, IContentModel
         }
     }
 
-    /// <summary>The content id of a source item, derived from its GUID.</summary>
-    public static int IdFor(Guid guid) => (BitConverter.ToInt32(guid.ToByteArray(), 0) & 0x7FFFFFFF) | 1;
+    /// <summary>The content id of a source item, derived from all of its GUID (GUIDs may share their first bytes).</summary>
+    public static int IdFor(Guid guid) => (guid.GetHashCode() & 0x7FFFFFFF) | 1;
 
     // Content loading
 
