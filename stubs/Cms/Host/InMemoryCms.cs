@@ -81,7 +81,7 @@ public class InMemoryCms : IContentLoader, IContentTypeRepository, IContentModel
         }
     }
 
-    /// <summary>The content id of a source item, derived from its GUID.</summary>
+    /// <summary>The content id of a source item, derived from all of its GUID (GUIDs may share their first bytes).</summary>
     public static int IdFor(Guid guid) => Math.Max(1, guid.GetHashCode() & 0x7FFFFFFF);
 
     // Content loading
