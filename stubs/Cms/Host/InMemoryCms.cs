@@ -81,8 +81,9 @@ public class InMemoryCms : IContentLoader, IContentTypeRepository, IContentModel
         }
     }
 
-    /// <summary>The content id of a source item, derived from its GUID.</summary>
-    public static int IdFor(Guid guid) => (BitConverter.ToInt32(guid.ToByteArray(), 0) & 0x7FFFFFFF) | 1;
+    /// <summary>The content id of a source item, derived from all of its GUID (never 0).</summary>
+    public static int IdFor(Guid guid) =>
+        Math.Max(1, Enumerable.Range(0, 4).Aggregate(0, (id, i) => id ^ BitConverter.ToInt32(guid.ToByteArray(), i * 4)) & 0x7FFFFFFF);
 
     // Content loading
 
