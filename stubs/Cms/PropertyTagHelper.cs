@@ -30,6 +30,8 @@ public class PropertyTagHelper(IEnumerable<IPropertyRenderer> renderers) : TagHe
         {
             if (await renderer.ShouldRenderAsync(value))
             {
+                // The renderer sees what the view wrote inside the element as the output's content.
+                output.Content.SetHtmlContent(await output.GetChildContentAsync());
                 await renderer.RenderAsync(Property, output, null);
                 return;
             }
