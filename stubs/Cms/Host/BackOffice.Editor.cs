@@ -40,7 +40,7 @@ public static partial class BackOffice
                 Formatter = f.GetType().Name, RootKey = f.RootContentSourceKey, RootName = f.RootContentSourceDisplayName, f.ContentTypesToIgnore,
                 Sources = registry.ListModel(new ListContentSourceModelOptions())
                     .Where(m => m.ContentTypeGuid is { } guid && contentTypes.Load(guid) is { } type && f.IsApplicable(type))
-                    .Select(m => new { m.Key, DisplayName = f.GetContentSourceDisplayName(m) })
+                    .Select(m => new { m.Key, DisplayName = f.GetContentSourceDisplayName(m), m.ContentTypeGuid })
             }));
 
         // One content item as the first applicable formatter and the variant providers show it.
