@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json.Nodes;
 using EPiServer.ContentSources;
-using EPiServer.DependencyInjection;
 using EPiServer.StandIn;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.TestHost;
@@ -16,16 +15,8 @@ public class EditorExtensionTests
     private const string Commands = "/EPiServer/standin/contentselector/commands";
 
     /// <summary>The example host's wiring, with the example's site page.</summary>
-    private static async Task<WebApplication> StartAsync(IDictionary<string, string?>? settings = null)
-    {
-        var builder = TestHost.CreateBuilder(settings);
-        builder.Services.AddDamUI();
-        builder.Services.AddControllersWithViews().AddApplicationPart(typeof(SiteController).Assembly);
-        var app = builder.Build();
-        app.MapCmsStandIn();
-        await app.StartAsync();
-        return app;
-    }
+    private static Task<WebApplication> StartAsync(IDictionary<string, string?>? settings = null) =>
+        TestHost.StartAsync(settings, services => services.AddControllersWithViews().AddApplicationPart(typeof(SiteController).Assembly));
 
     private static Guid Asset(string n) => Guid.Parse($"aa000000-0000-4000-8000-0000000000{n}");
 

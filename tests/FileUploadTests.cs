@@ -31,12 +31,8 @@ public class FileUploadTests
     /// <summary>Starts both apps; <paramref name="clientSettings"/> holds "Key=Value" pairs for Optimizely:Cmp:Client, split by ';'.</summary>
     private static async Task<Apps> StartAsync(string clientSettings)
     {
-        var cmp = CmpStandInApp.Create([], new Dictionary<string, string?> { ["Cmp:Clients:1:ClientId"] = "other-client", ["Cmp:Clients:1:ClientSecret"] = "b3RoZXI=" });
-        cmp.Urls.Add("http://127.0.0.1:0");
-        await cmp.StartAsync();
-        var url = cmp.Urls.Single();
-
-        var settings = new Dictionary<string, string?> { ["Optimizely:Cmp:Client:ApiUrl"] = $"{url}/v3/", ["Optimizely:Cmp:Client:TokenUrl"] = $"{url}/oauth2/token" };
+        var cmp = await TestHost.StartCmpAsync(new Dictionary<string, string?> { ["Cmp:Clients:1:ClientId"] = "other-client", ["Cmp:Clients:1:ClientSecret"] = "b3RoZXI=" });
+        var settings = TestHost.CmpClientAt(cmp.Urls.Single());
         foreach (var pair in clientSettings.Split(';', StringSplitOptions.RemoveEmptyEntries))
         {
             settings["Optimizely:Cmp:Client:" + pair.Split('=', 2)[0]] = pair.Split('=', 2)[1];

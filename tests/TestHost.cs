@@ -1,5 +1,6 @@
 // Starts the module the way the example host does (AddCmsStandIn + AddDamUI + MapCmsStandIn), on the
 // example's seed data, in memory, with a database file of its own.
+using Cmp.StandIn;
 using EPiServer.DependencyInjection;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -31,15 +32,33 @@ internal static class TestHost
         return builder;
     }
 
-    public static async Task<WebApplication> StartAsync(IDictionary<string, string?>? settings = null)
+    /// <summary>Starts the host; <paramref name="services"/> registers what the test needs before AddDamUI.</summary>
+    public static async Task<WebApplication> StartAsync(IDictionary<string, string?>? settings = null, Action<IServiceCollection>? services = null)
     {
         var builder = CreateBuilder(settings);
+        services?.Invoke(builder.Services);
         builder.Services.AddDamUI();
         var app = builder.Build();
         app.MapCmsStandIn();
         await app.StartAsync();
         return app;
     }
+
+    /// <summary>The CMP stand-in on a free loopback port.</summary>
+    public static async Task<WebApplication> StartCmpAsync(IDictionary<string, string?>? settings = null)
+    {
+        var cmp = CmpStandInApp.Create([], settings);
+        cmp.Urls.Add("http://127.0.0.1:0");
+        await cmp.StartAsync();
+        return cmp;
+    }
+
+    /// <summary>Settings that point the module's CMP client at the CMP stand-in at that address.</summary>
+    public static Dictionary<string, string?> CmpClientAt(string cmpUrl) => new()
+    {
+        ["Optimizely:Cmp:Client:ApiUrl"] = $"{cmpUrl}/v3/",
+        ["Optimizely:Cmp:Client:TokenUrl"] = $"{cmpUrl}/oauth2/token",
+    };
 
     /// <summary>A Graph seed file in which the library source is not indexed.</summary>
     public static string GraphSeedWithoutCmp()

@@ -6,7 +6,6 @@ using EPiServer.Cms.DamIntegration.UI.Service;
 using EPiServer.Cms.Shell.UI.Rest;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
-using EPiServer.DependencyInjection;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -34,38 +33,8 @@ public class TrackingJobTests
             throw new NotSupportedException();
     }
 
-    private static async Task<WebApplication> StartAsync(Dictionary<string, string?>? settings = null, IDamAssetTracker? tracker = null)
-    {
-        var builder = TestHost.CreateBuilder(settings);
-        if (tracker is not null)
-        {
-            builder.Services.AddSingleton(tracker);
-        }
-
-        builder.Services.AddDamUI();
-        var app = builder.Build();
-        app.MapCmsStandIn();
-        await app.StartAsync();
-        return app;
-    }
-
-    private static async Task<WebApplication> StartCmpAsync()
-    {
-        var cmp = CmpStandInApp.Create([], new Dictionary<string, string?>
-        {
-            ["Cmp:Clients:0:ClientId"] = "local-client",
-            ["Cmp:Clients:0:ClientSecret"] = "bG9jYWwtc2VjcmV0LWtleQ==",
-        });
-        cmp.Urls.Add("http://127.0.0.1:0");
-        await cmp.StartAsync();
-        return cmp;
-    }
-
-    private static Dictionary<string, string?> PointedAt(string cmpUrl) => new()
-    {
-        ["Optimizely:Cmp:Client:ApiUrl"] = $"{cmpUrl}/v3/",
-        ["Optimizely:Cmp:Client:TokenUrl"] = $"{cmpUrl}/oauth2/token",
-    };
+    private static Task<WebApplication> StartAsync(Dictionary<string, string?>? settings = null, IDamAssetTracker? tracker = null) =>
+        TestHost.StartAsync(settings, services => { if (tracker is not null) services.AddSingleton(tracker); });
 
     private static Task<IReadOnlyList<TrackedRow>> Rows(WebApplication app) =>
         app.Services.GetRequiredService<IDamTrackingDatabase>().GetTrackedRowsAsync(CancellationToken.None);
@@ -73,8 +42,8 @@ public class TrackingJobTests
     [Fact]
     public async Task Job_TracksEachSeedReferenceOnce_WithThePageNameAndEditUrl()
     {
-        await using var cmp = await StartCmpAsync();
-        await using var app = await StartAsync(PointedAt(cmp.Urls.First()));
+        await using var cmp = await TestHost.StartCmpAsync();
+        await using var app = await StartAsync(TestHost.CmpClientAt(cmp.Urls.First()));
         using var job = ActivatorUtilities.CreateInstance<DamTrackingJob>(app.Services);
 
         Assert.Equal("Job finished with 6 new trackings and 0 removed trackings.", job.Execute());
@@ -120,8 +89,8 @@ public class TrackingJobTests
     public async Task Untrack_ClearsTheRow_WhenTheServiceAnswers404(bool serviceReachable, int removed)
     {
         // The running stand-in knows no lineage of the stale row, so it answers 404; nothing answers on port 1.
-        await using var cmp = await StartCmpAsync();
-        await using var app = await StartAsync(PointedAt(serviceReachable ? cmp.Urls.First() : "http://127.0.0.1:1"));
+        await using var cmp = await TestHost.StartCmpAsync();
+        await using var app = await StartAsync(TestHost.CmpClientAt(serviceReachable ? cmp.Urls.First() : "http://127.0.0.1:1"));
         var trackingId = Guid.NewGuid();
         await app.Services.GetRequiredService<IDamTrackingDatabase>().TrackAssetAsync(new ContentReference(5), 1, Image2, trackingId, CancellationToken.None);
 

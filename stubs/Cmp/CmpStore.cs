@@ -1,6 +1,7 @@
 // Stand-in for the remote asset-library ("CMP") service, written for local development and tests.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using Microsoft.AspNetCore.StaticFiles;
 
 namespace Cmp.StandIn;
 
@@ -99,7 +100,7 @@ public sealed class CmpStore
 
         var id = Guid.NewGuid().ToString("N");
         var extension = Path.GetExtension(file.FileName);
-        var mimeType = MimeTypes.FromExtension(extension);
+        var mimeType = new FileExtensionContentTypeProvider().TryGetContentType(file.FileName, out var known) ? known : "application/octet-stream";
         var type = mimeType.StartsWith("image/", StringComparison.Ordinal) ? "image"
             : mimeType.StartsWith("video/", StringComparison.Ordinal) ? "video"
             : "file";
@@ -118,26 +119,4 @@ public sealed class CmpStore
 
     public (byte[] Bytes, string MimeType)? GetFile(string assetId) =>
         _assets.TryGetValue(assetId, out var stored) ? (stored.Bytes, stored.Asset.MimeType) : null;
-}
-
-internal static class MimeTypes
-{
-    private static readonly Dictionary<string, string> Map = new(StringComparer.OrdinalIgnoreCase)
-    {
-        [".png"] = "image/png",
-        [".jpg"] = "image/jpeg",
-        [".jpeg"] = "image/jpeg",
-        [".gif"] = "image/gif",
-        [".webp"] = "image/webp",
-        [".svg"] = "image/svg+xml",
-        [".mp4"] = "video/mp4",
-        [".webm"] = "video/webm",
-        [".pdf"] = "application/pdf",
-        [".txt"] = "text/plain",
-        [".docx"] = "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
-        [".zip"] = "application/zip",
-    };
-
-    public static string FromExtension(string extension) =>
-        Map.TryGetValue(extension, out var mimeType) ? mimeType : "application/octet-stream";
 }

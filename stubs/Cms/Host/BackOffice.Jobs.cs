@@ -22,7 +22,7 @@ public static partial class BackOffice
         var running = new ConcurrentDictionary<Guid, ScheduledJobBase>();
 
         static IEnumerable<ScheduledJob> Jobs(LocalizationService localization) =>
-            from type in CmsStandInExtensions.ModuleAssemblies.SelectMany(a => a.GetTypes())
+            from type in CmsStandInExtensions.ModuleTypes
             let attribute = type.GetCustomAttribute<ScheduledJobAttribute>()
             where attribute is not null && typeof(ScheduledJobBase).IsAssignableFrom(type)
             select new ScheduledJob

@@ -20,7 +20,7 @@ public static partial class BackOffice
 
     static partial void MapMenuAndModule(RouteGroupBuilder standIn)
     {
-        var types = CmsStandInExtensions.ModuleAssemblies.SelectMany(a => a.GetTypes()).ToList();
+        var types = CmsStandInExtensions.ModuleTypes.ToList();
 
         standIn.MapGet("/menu", async (HttpContext context) =>
         {

@@ -36,6 +36,9 @@ public static class CmsStandInExtensions
         get { lock (Paths.ModuleNames) { return Paths.ModuleNames.Keys.Append(typeof(CmsStandInExtensions).Assembly).Distinct().ToList(); } }
     }
 
+    /// <summary>The types of the module assemblies.</summary>
+    internal static IEnumerable<Type> ModuleTypes => ModuleAssemblies.SelectMany(a => a.GetTypes());
+
     private static List<KeyValuePair<Assembly, string>> ModuleNames()
     {
         lock (Paths.ModuleNames) { return Paths.ModuleNames.ToList(); }
