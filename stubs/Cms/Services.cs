@@ -1,5 +1,5 @@
-// Stand-in for small CMS host services: notifications, scheduled jobs, dynamic data attributes, the
-// service accessor and the Graph client.
+// Stand-in for small CMS host services: notifications, scheduled jobs, dynamic data attributes and the
+// service accessor.
 using EPiServer.Notification;
 
 namespace EPiServer.Notification
