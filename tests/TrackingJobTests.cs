@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json;
 using Cmp.StandIn;
 using EPiServer.Cms.DamIntegration.UI.DataAccess;
 using EPiServer.Cms.DamIntegration.UI.Internal;
@@ -112,6 +113,19 @@ public class TrackingJobTests
 
         Assert.Equal((0, 6), (result.AddedTrackings, tracker.Calls));
         Assert.Empty(await Rows(app));
+    }
+
+    [Fact]
+    public async Task Track_WhenOneAssetFailsWithANonHttpError_TracksTheRest()
+    {
+        var calls = 0;
+        var tracker = new Tracker(_ => Interlocked.Increment(ref calls) == 1 ? throw new JsonException("malformed response") : Task.FromResult(Guid.NewGuid().ToString()));
+        await using var app = await StartAsync(tracker: tracker);
+
+        var result = await app.Services.GetRequiredService<IDamTrackingService>().RunAsync(_ => { }, CancellationToken.None);
+
+        Assert.Equal((5, 6), (result.AddedTrackings, tracker.Calls));
+        Assert.Equal(5, (await Rows(app)).Count);
     }
 
     [Fact]

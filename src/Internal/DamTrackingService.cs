@@ -290,10 +290,10 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
                     {
                         return;
                     }
-                    catch (HttpRequestException ex)
+                    catch (Exception ex)
                     {
-                        // Only HttpRequestException is handled per asset here. Other exception
-                        // types leave RunTrack and RunAsync.
+                        // Any other failure of this asset, remote or local, is logged and the loop
+                        // moves on to the next one.
                         _logger.TrackFailed(ex, damAddedItem.ContentLink, cmpAssetId);
                     }
                 }
