@@ -73,6 +73,23 @@ public class BackOfficeScreenTests
     }
 
     [Fact]
+    public async Task Screens_AppearOnceTheLibraryIsIndexed_ThoughAskedForOftenWhileItWasNot()
+    {
+        var (seed, clock) = (TestHost.GraphSeedWithoutCmp(), new TestHost.ManualClock());
+        await using var app = await TestHost.StartAsync(new Dictionary<string, string?> { ["CmsStandIn:GraphSeed"] = seed }, s => s.UseClock(clock));
+        var client = app.GetTestClient();
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(Module + "damfeatures")).StatusCode);
+
+        File.WriteAllText(seed, """{ "Sources": ["cmp"], "Items": {} }""");
+        // "Not indexed" is kept for 30 minutes from when it was asked, however often it is read.
+        foreach (var expected in new[] { HttpStatusCode.NotFound, HttpStatusCode.OK })
+        {
+            clock.UtcNow += TimeSpan.FromMinutes(20);
+            Assert.Equal(expected, (await client.GetAsync(Module + "damfeatures")).StatusCode);
+        }
+    }
+
+    [Fact]
     public async Task ModuleViewModel_CarriesTheBoundOptionsAndEveryAssetType()
     {
         await using var app = await TestHost.StartAsync(new Dictionary<string, string?> { ["Optimizely:Cms:DamUI:SsoId"] = "bound-sso" });

@@ -76,6 +76,32 @@ public class EditorExtensionTests
         Assert.Equal(commands, (await GetAsync(app, $"{Commands}?baseTypes=Image&allowedTypes={allowed}")).AsArray().Count);
     }
 
+    /// <summary>The stand-in's content source registry, whose lookups fail while <see cref="Fail"/> is set.</summary>
+    private sealed class FailingRegistry(InMemoryCms cms) : IContentSourceRegistry
+    {
+        public bool Fail;
+        public ContentSourceModel? GetModel(string key) => Fail ? throw new InvalidOperationException("registry unavailable") : cms.GetModel(key);
+        public IContentSource? Get(string key) => cms.Get(key);
+        public IEnumerable<ContentSourceModel> ListModel(ListContentSourceModelOptions options) => cms.ListModel(options);
+    }
+
+    [Fact]
+    public async Task ContentSelector_AfterAFailedRegistryLookup_OffersTheKindsAgainFiveMinutesLater_ThoughAskedForOften()
+    {
+        var clock = new TestHost.ManualClock();
+        await using var app = await TestHost.StartAsync(null, s => s.UseClock(clock).AddSingleton<IContentSourceRegistry>(sp => new FailingRegistry(sp.GetRequiredService<InMemoryCms>())));
+        var registry = (FailingRegistry)app.Services.GetRequiredService<IContentSourceRegistry>();
+
+        registry.Fail = true;
+        Assert.Empty((await GetAsync(app, $"{Commands}?baseTypes=Image")).AsArray());
+        registry.Fail = false;
+        foreach (var commands in new[] { 0, 1 })
+        {
+            clock.UtcNow += TimeSpan.FromMinutes(3);
+            Assert.Equal(commands, (await GetAsync(app, $"{Commands}?baseTypes=Image")).AsArray().Count);
+        }
+    }
+
     [Fact]
     public async Task ContentSelector_LibraryNotIndexed_GivesNoCommand()
     {

@@ -13,6 +13,16 @@ namespace EPiServer.Cms.DamIntegration.UI.Tests;
 
 internal static class TestHost
 {
+    /// <summary>A clock for the host's memory cache that a test moves on by hand.</summary>
+    public sealed class ManualClock : Microsoft.Extensions.Internal.ISystemClock
+    {
+        public DateTimeOffset UtcNow { get; set; } = DateTimeOffset.UtcNow;
+    }
+
+    /// <summary>Runs the host's memory cache, and so the object cache over it, on <paramref name="clock"/>.</summary>
+    public static IServiceCollection UseClock(this IServiceCollection services, ManualClock clock) =>
+        services.Configure<Microsoft.Extensions.Caching.Memory.MemoryCacheOptions>(o => o.Clock = clock);
+
     public static WebApplicationBuilder CreateBuilder(IDictionary<string, string?>? settings = null)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });

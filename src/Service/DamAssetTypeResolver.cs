@@ -1,7 +1,7 @@
 /*
  * Works out which picker asset kinds (image, video, raw file) can be offered, by mapping
  * configured content source keys to models registered in the content source registry. That map is
- * built once and kept in a shared cache under a fixed key with a sliding five-minute lifetime.
+ * built once and kept in a shared cache under a fixed key for five minutes, sliding unless it is empty.
  * Both public methods read the same cached map: one intersects it with the requested base types
  * and allowed content type GUIDs, and the other turns it into CMS content interfaces.
  */
@@ -22,8 +22,9 @@ namespace EPiServer.Cms.DamIntegration.UI.Service;
 internal class DamAssetTypeResolver : IDamAssetTypeResolver
 {
     /// <summary>
-    /// Sliding lifetime, so each read within five minutes pushes expiry forward; registry changes
-    /// show up only once the entry has gone unread for that long.
+    /// Sliding lifetime for a map with entries, so each read within five minutes pushes expiry
+    /// forward; registry changes show up only once the entry has gone unread for that long. An
+    /// empty map, as after a failed lookup, expires five minutes after it was loaded.
     /// </summary>
     private static readonly TimeSpan CacheDuration = TimeSpan.FromMinutes(5);
 
@@ -130,7 +131,7 @@ internal class DamAssetTypeResolver : IDamAssetTypeResolver
         return _cache.ReadThrough(
             AvailableAssetTypesCacheKey,
             LoadAvailableAssetTypes,
-            _ => new CacheEvictionPolicy(CacheDuration, CacheTimeoutType.Sliding),
+            map => new CacheEvictionPolicy(CacheDuration, map.Count == 0 ? CacheTimeoutType.Absolute : CacheTimeoutType.Sliding),
             ReadStrategy.Wait);
     }
 
@@ -148,8 +149,8 @@ internal class DamAssetTypeResolver : IDamAssetTypeResolver
         }
         catch (Exception ex)
         {
-            // The empty map is returned and cached like a normal result, so no asset kinds are
-            // offered until the entry expires.
+            // The empty map is returned and cached with an absolute lifetime, so no asset kinds
+            // are offered until the entry expires five minutes later, however often it is read.
             _logger.LogError(ex, "Failed to resolve available DAM content sources.");
             return [];
         }

@@ -16,21 +16,23 @@ namespace Optimizely.Graph.Core.Client
 
     public class SeededGraphClient : IGraphClient
     {
-        private readonly JsonObject _seed;
+        private readonly string? _path;
 
         public SeededGraphClient(IConfiguration configuration, IHostEnvironment environment)
         {
             var path = configuration["CmsStandIn:GraphSeed"];
-            _seed = path is null ? new JsonObject()
-                : JsonNode.Parse(File.ReadAllText(Path.Combine(environment.ContentRootPath, path)))!.AsObject();
+            _path = path is null ? null : Path.Combine(environment.ContentRootPath, path);
         }
 
+        /// <summary>Read on each call, so a source indexed while the host runs is seen.</summary>
+        private JsonObject Seed => _path is null ? new JsonObject() : JsonNode.Parse(File.ReadAllText(_path))!.AsObject();
+
         public Task<bool> SourceExistsAsync(string source, CancellationToken cancellationToken = default) =>
-            Task.FromResult(_seed["Sources"]?.AsArray().Any(s => (string?)s == source) ?? false);
+            Task.FromResult(Seed["Sources"]?.AsArray().Any(s => (string?)s == source) ?? false);
 
         /// <summary>The indexed items of one source type.</summary>
         public IEnumerable<JsonObject> Items(string? sourceType) =>
-            sourceType is not null && _seed["Items"]?[sourceType] is JsonArray items ? items.OfType<JsonObject>() : [];
+            sourceType is not null && Seed["Items"]?[sourceType] is JsonArray items ? items.OfType<JsonObject>() : [];
     }
 }
 

@@ -35,10 +35,10 @@ internal class GraphCmpSourceChecker : ICmpSourceChecker
 
         var result = await _graphClient.SourceExistsAsync("cmp", cancellationToken);
         // A positive answer is kept for 4 hours and a negative one for 30 minutes, so a source
-        // indexed later is noticed sooner. Both timeouts are sliding, so each read keeps the entry
-        // alive longer.
+        // indexed later is noticed sooner. Both timeouts are absolute, so reads do not keep the
+        // entry alive longer.
         var cacheTimeout = result ? CacheTimeoutWhenIndexed : CacheTimeoutWhenNotIndexed;
-        _cache.Insert(CacheKeyCmpSourceIndexed, result, new CacheEvictionPolicy(cacheTimeout, CacheTimeoutType.Sliding));
+        _cache.Insert(CacheKeyCmpSourceIndexed, result, new CacheEvictionPolicy(cacheTimeout, CacheTimeoutType.Absolute));
 
         return result;
     }
