@@ -23,11 +23,13 @@ namespace EPiServer.Cms.DamIntegration.UI.Service.Upload
     {
         private readonly ICmpClient _cmpClient;
         private readonly ICmpOptionsFactory _cmpOptionsFactory;
+        private readonly IHttpClientFactory _httpClientFactory;
 
-        public CmpUploader(ICmpClient cmpClient, ICmpOptionsFactory cmpOptionsFactory)
+        public CmpUploader(ICmpClient cmpClient, ICmpOptionsFactory cmpOptionsFactory, IHttpClientFactory httpClientFactory)
         {
             _cmpClient = cmpClient;
             _cmpOptionsFactory = cmpOptionsFactory;
+            _httpClientFactory = httpClientFactory;
         }
 
         
@@ -62,7 +64,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Service.Upload
 
             // The search text is the name without its extension, so the hits may include titles
             // with or without one; the loop below picks the exact match.
-            var path = $"assets?folder_id={folderId}&include_subfolder_assets=false&search_text={nameNoExt}";
+            var path = $"assets?folder_id={folderId}&include_subfolder_assets=false&search_text={Uri.EscapeDataString(nameNoExt)}";
             var result = await _cmpClient.SendAsync<AssetResponseDto?>(cmpClientOptions,
                 path, HttpMethod.Get, null);
             if (result is { Data: not null })
@@ -158,7 +160,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Service.Upload
 
         private async Task UploadFormToCmp(string uploadUrl, Dictionary<string, object> uploadMetaFields, Stream stream, string name)
         {
-            using var httpClient = new HttpClient();
+            using var httpClient = _httpClientFactory.CreateClient();
             using var form = new MultipartFormDataContent();
             foreach (var field in uploadMetaFields)
             {
@@ -168,10 +170,10 @@ namespace EPiServer.Cms.DamIntegration.UI.Service.Upload
             }
 
             var fileContent = new StreamContent(stream);
-            fileContent.Headers.ContentType = new MediaTypeHeaderValue("multi-form/form-data");
+            fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             form.Add(fileContent, "file", name);
 
-            var httpResponseMessage = await httpClient.PostAsync(uploadUrl, form);
+            using var httpResponseMessage = await httpClient.PostAsync(uploadUrl, form);
 
             // Only 204 No Content counts as success; any other status, including other 2xx codes,
             // throws with the status and response body.

@@ -79,7 +79,7 @@ internal sealed class CmpClient : ICmpClient
 	/// <inheritdoc />
 	internal async Task<T?> SendAsync<T>(string httpClientName, Uri tokenUrl, CmpClientOptions cmpClientOptions, string relativeUri, HttpMethod method, object? extraData, CancellationToken cancellationToken = default)
 	{
-		var request = new HttpRequestMessage(method, relativeUri);
+		using var request = new HttpRequestMessage(method, relativeUri);
 		var httpClient = _httpClientFactory.CreateClient(httpClientName);
 
 		// The factory's client already has the default ApiUrl, so the base address is replaced
@@ -108,7 +108,7 @@ internal sealed class CmpClient : ICmpClient
 		// already carry its final method, URI and content, because the HMAC path signs them.
 		await AuthenticateRequest(httpClient, tokenUrl, cmpClientOptions, request);
 
-		var response = await httpClient.SendAsync(request, cancellationToken);
+		using var response = await httpClient.SendAsync(request, cancellationToken);
 		response.EnsureSuccessStatusCode();
 
 		// A response with a declared length of zero returns default(T). A response with no length,
@@ -230,7 +230,7 @@ internal sealed class CmpClient : ICmpClient
 				grant_type = "client_credentials"
 			};
 
-			var tokenResponse = await httpClient.PostAsJsonAsync(tokenUrl, tokenRequest);
+			using var tokenResponse = await httpClient.PostAsJsonAsync(tokenUrl, tokenRequest);
 			tokenResponse.EnsureSuccessStatusCode();
 
 			var bearer = await tokenResponse.Content.ReadFromJsonAsync<BearerToken>() ?? throw new InvalidOperationException("Token response was empty");
