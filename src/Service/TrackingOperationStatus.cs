@@ -6,13 +6,13 @@ namespace EPiServer.Cms.DamIntegration.UI.Service;
 public enum TrackingOperationStatus
 {
     Success,
-    Tracked,
-    TooEarly,
-    Unauthorized,
     NotFound,
     Forbidden,
     RateLimited,
     TransientFailureExhausted,
     ConfigurationError,
-    Indeterminate
+    Indeterminate,
+    Tracked,
+    TooEarly,
+    Unauthorized
 }

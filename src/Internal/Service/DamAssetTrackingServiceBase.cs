@@ -202,9 +202,9 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal.Service
 
             if (removedList is not null && removedList.Any())
             {
-                // Filters by content GUID, so every stored tracking whose GUID matches a removed
-                // entry is dropped, not only the exact entry that was removed.
-                currentTrackings = currentTrackings.Where(x => removedList.Any(y => y.ContentUsageGuid == x.ContentUsageGuid) is false).ToList();
+                // Filters by tracking ID, so only the exact entries that were removed are dropped;
+                // another tracking of the same content, such as another language, is kept.
+                currentTrackings = currentTrackings.Where(x => removedList.Any(y => y.TrackingId == x.TrackingId) is false).ToList();
                 save = true;
             }
 
@@ -279,8 +279,9 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal.Service
                         // Check that the content is matching
                         trackings.Any(y => refs.Any(z => z.Item2.ContentGuid.ToString().Equals(y.ContentUsageGuid, StringComparison.OrdinalIgnoreCase)) is false) is false)
                     {
-                        // Content is matching - check that the urls are matching
-                        return refs.Select(y => y.Item1).Except(trackings.Select(y => y.ContentUri)).Any();
+                        // Content is matching - check that the urls are matching, both ways
+                        return refs.Select(y => y.Item1).Except(trackings.Select(y => y.ContentUri)).Any() ||
+                            trackings.Select(y => y.ContentUri).Except(refs.Select(y => y.Item1)).Any();
                     }
 
                     // Reached when only one side is empty or the GUID sets differ; in these cases

@@ -1,9 +1,9 @@
 /*
  * Runs once at host start and creates any missing rendition content source for image and video
  * assets. A rendition source counts as missing only when the asset source of that type exists and
- * its rendition source does not. Creation waits until the DAM reports itself available. Any
- * failure other than cancellation is logged rather than thrown, so a DAM problem does not stop the
- * application from starting.
+ * its rendition source does not. Creation runs only when the DAM reports itself available at that
+ * start; otherwise the sources are left for a later start. Any failure other than cancellation is
+ * logged rather than thrown, so a DAM problem does not stop the application from starting.
  */
 using EPiServer.Cms.DamIntegration.UI.Core;
 using Microsoft.Extensions.Hosting;
