@@ -115,11 +115,13 @@ public class TrackingJobTests
         Assert.Empty(await Rows(app));
     }
 
-    [Fact]
-    public async Task Track_WhenOneAssetFailsWithANonHttpError_TracksTheRest()
+    [Theory]
+    [InlineData(typeof(JsonException))] // a malformed response
+    [InlineData(typeof(TaskCanceledException))] // a timed-out call, while the job is not stopped
+    public async Task Track_WhenOneAssetFailsWithANonHttpError_TracksTheRest(Type error)
     {
         var calls = 0;
-        var tracker = new Tracker(_ => Interlocked.Increment(ref calls) == 1 ? throw new JsonException("malformed response") : Task.FromResult(Guid.NewGuid().ToString()));
+        var tracker = new Tracker(_ => Interlocked.Increment(ref calls) == 1 ? throw (Exception)Activator.CreateInstance(error)! : Task.FromResult(Guid.NewGuid().ToString()));
         await using var app = await StartAsync(tracker: tracker);
 
         var result = await app.Services.GetRequiredService<IDamTrackingService>().RunAsync(_ => { }, CancellationToken.None);

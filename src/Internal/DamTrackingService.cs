@@ -144,7 +144,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
                         await _damTrackingRepository.UntrackAssetAsync(damTrackingId, cancellationToken);
                         damResult.RemovedTrackings++;
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                     {
                         // Cancellation during a call ends the phase quietly instead of
                         // propagating. RunAsync then sees the cancelled token and skips tracking.
@@ -286,7 +286,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
 
                         damResult.AddedTrackings++;
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                     {
                         return;
                     }
