@@ -17,13 +17,13 @@ namespace EPiServer.Cms.DamIntegration.UI.Service;
 internal class CmpContentSourceFormatter : IContentSourceFormatter
 {
     private readonly DamThumbnailUrlResolver _damThumbnailUrlResolver;
-    private readonly ContentSources.IContentSourceRegistry _contentSourceRepository;
+    private readonly ContentSources.IContentSourceRegistry _contentSourceRegistry;
     public const string DamProductName = "DAM";
 
     public CmpContentSourceFormatter(DamThumbnailUrlResolver damThumbnailUrlResolver, ContentSources.IContentSourceRegistry contentSourceRegistry)
     {
         _damThumbnailUrlResolver = damThumbnailUrlResolver;
-        _contentSourceRepository = contentSourceRegistry;
+        _contentSourceRegistry = contentSourceRegistry;
     }
 
     public bool IsApplicable(ContentType contentType) =>
@@ -88,7 +88,7 @@ internal class CmpContentSourceFormatter : IContentSourceFormatter
     /// any case and that have a display name, then returns their content type GUIDs as the types to
     /// ignore.
     /// </summary>
-    public Guid[] ContentTypesToIgnore => _contentSourceRepository
+    public Guid[] ContentTypesToIgnore => _contentSourceRegistry
         .ListModel(new ContentSources.ListContentSourceModelOptions())
         .Where(x => x.Key.EndsWith("Rendition", StringComparison.OrdinalIgnoreCase))
         .Where(x => x.DisplayName is not null)
