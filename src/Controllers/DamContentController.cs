@@ -161,7 +161,7 @@ internal class DamContentController : RestControllerBase
             var notificationUser = new NotificationUser(User.Identity.Name);
             await _notifier.PostNotificationAsync(new NotificationMessage()
             {
-                ChannelName = "epi-dam-integration",
+                ChannelName = Helper.ChannelName,
                 Sender = notificationUser,
                 Recipients = new[] {notificationUser},
                 Content = errorMessage
@@ -290,7 +290,7 @@ internal class DamContentController : RestControllerBase
         var notificationUser = new NotificationUser(User.Identity.Name);
         await _notifier.PostNotificationAsync(new NotificationMessage()
         {
-            ChannelName = "epi-dam-integration",
+            ChannelName = Helper.ChannelName,
             Sender = notificationUser,
             Recipients = new[] {notificationUser},
             Content = errorMessage + ": " + string.Join("; ", errors)

@@ -126,7 +126,7 @@ internal class DamContentStore : RestControllerBase
             await _notifier.PostNotificationAsync(
                 new NotificationMessage
                 {
-                    ChannelName = "epi-dam-integration",
+                    ChannelName = Helper.ChannelName,
                     Sender = user,
                     Recipients = [user],
                     Content = errorMessage
@@ -217,7 +217,7 @@ internal class DamContentStore : RestControllerBase
         await _notifier.PostNotificationAsync(
             new NotificationMessage
             {
-                ChannelName = "epi-dam-integration",
+                ChannelName = Helper.ChannelName,
                 Sender = user,
                 Recipients = [user],
                 Content = $"{errorMessage}: {string.Join("; ", errors)}"

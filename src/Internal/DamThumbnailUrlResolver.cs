@@ -19,7 +19,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
                 return null;
             }
 
-            var maybeUrl = content.Property["Url"]?.Value;
+            var maybeUrl = content.Property[PropertyConstants.Url]?.Value;
 
             // The metadata fallback applies only when Url is absent, not when it is empty.
             if (maybeUrl is null && content.Property.TryGetPropertyValue("_assetMetadata", out BlockData? metadata) && metadata.Property.TryGetPropertyValue("url", out string? metadataUrl))

@@ -8,6 +8,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using EPiServer.Cms.DamIntegration.UI.Internal;
 using EPiServer.Cms.Shell.ContentSources;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
@@ -89,13 +90,13 @@ internal class CmpRenditionVariantProvider : IContentVariantProvider
     private static ContentVariant? CreateVariant(IContentData rendition, ContentTypeBase contentTypeBase)
     {
         // The id is required; Name and Url are optional and may stay null.
-        if (!rendition.Property.TryGetPropertyValue<string>("Id", out var id) || string.IsNullOrWhiteSpace(id))
+        if (!rendition.Property.TryGetPropertyValue<string>(PropertyConstants.Id, out var id) || string.IsNullOrWhiteSpace(id))
         {
             return null;
         }
 
-        rendition.Property.TryGetPropertyValue<string>("Name", out var name);
-        rendition.Property.TryGetPropertyValue<string>("Url", out var url);
+        rendition.Property.TryGetPropertyValue<string>(PropertyConstants.Name, out var name);
+        rendition.Property.TryGetPropertyValue<string>(PropertyConstants.Url, out var url);
         // For example, a width of 1920 and a height of 1080 give the description "1920 × 1080" in
         // invariant culture. If either side is missing or not positive, the description, width and
         // height are all null.

@@ -83,12 +83,12 @@ public static class DamUIServiceCollectionExtensions
 
 		// Registers the protected shell module under the name DamIntegration, and TryAdd keeps any
 		// module of that name the host already added.
-		services.TryAddProtectedShellModule("DamIntegration");
+		services.TryAddProtectedShellModule(DamIntegrationModule.ModuleName);
 
 		// Binds the Optimizely:Cms:DamUI section. ValidateOnStart makes the host build and
 		// validate these options at startup instead of on first use.
 		_ = services.AddOptions<DamUIOptions>()
-			.BindConfiguration("Optimizely:Cms:DamUI")
+			.BindConfiguration(DamUIOptions.ConfigSectionPath)
 			.ValidateOnStart();
 
 		// This is registered after the binding, so the caller's delegate runs later and overrides

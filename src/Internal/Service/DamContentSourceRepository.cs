@@ -48,8 +48,8 @@ internal class DamContentSourceRepository : IDamContentSourceRepository
                     DisplayName = $"{CmpSourceName} Image",
                     PropertyMappings = new Dictionary<string, string>
                     {
-                        { "Id", ItemMetadataKey },
-                        { "Name", ItemMetadataDisplayName },
+                        { PropertyConstants.Id, ItemMetadataKey },
+                        { PropertyConstants.Name, ItemMetadataDisplayName },
                     },
                     ContentTypeBase = ContentTypeBase.Image
                 }
@@ -64,8 +64,8 @@ internal class DamContentSourceRepository : IDamContentSourceRepository
                     DisplayName = $"{CmpSourceName} Video",
                     PropertyMappings = new Dictionary<string, string>
                     {
-                        { "Id", ItemMetadataKey },
-                        { "Name", ItemMetadataDisplayName },
+                        { PropertyConstants.Id, ItemMetadataKey },
+                        { PropertyConstants.Name, ItemMetadataDisplayName },
                     },
                     ContentTypeBase = ContentTypeBase.Video
                 }
@@ -80,8 +80,8 @@ internal class DamContentSourceRepository : IDamContentSourceRepository
                     DisplayName = $"{CmpSourceName} Document",
                     PropertyMappings = new Dictionary<string, string>
                     {
-                        { "Id", ItemMetadataKey },
-                        { "Name", ItemMetadataDisplayName },
+                        { PropertyConstants.Id, ItemMetadataKey },
+                        { PropertyConstants.Name, ItemMetadataDisplayName },
                     },
                     ContentTypeBase = ContentTypeBase.Media
                 }
@@ -102,8 +102,8 @@ internal class DamContentSourceRepository : IDamContentSourceRepository
                     DisplayName = $"{CmpSourceName} Image Rendition",
                     PropertyMappings = new Dictionary<string, string>
                     {
-                        { "Id", ItemMetadataKey },
-                        { "Name", ItemMetadataDisplayName },
+                        { PropertyConstants.Id, ItemMetadataKey },
+                        { PropertyConstants.Name, ItemMetadataDisplayName },
                     },
                     ContentTypeBase = ContentTypeBase.Image
                 }
@@ -118,8 +118,8 @@ internal class DamContentSourceRepository : IDamContentSourceRepository
                     DisplayName = $"{CmpSourceName} Video Rendition",
                     PropertyMappings = new Dictionary<string, string>
                     {
-                        { "Id", ItemMetadataKey },
-                        { "Name", ItemMetadataDisplayName },
+                        { PropertyConstants.Id, ItemMetadataKey },
+                        { PropertyConstants.Name, ItemMetadataDisplayName },
                     },
                     ContentTypeBase = ContentTypeBase.Video
                 }

@@ -33,7 +33,7 @@ internal class GraphCmpSourceChecker : ICmpSourceChecker
             return isIndexedCacheValue;
         }
 
-        var result = await _graphClient.SourceExistsAsync("cmp", cancellationToken);
+        var result = await _graphClient.SourceExistsAsync(DamContentSourceRepository.CmpSourceKey, cancellationToken);
         // A positive answer is kept for 4 hours and a negative one for 30 minutes, so a source
         // indexed later is noticed sooner. Both timeouts are absolute, so reads do not keep the
         // entry alive longer.
