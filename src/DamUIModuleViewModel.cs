@@ -23,7 +23,6 @@ internal class DamUIModuleViewModel : ModuleViewModel
 
         // Select is lazy, so new AssetType objects are created each time AssetTypes is enumerated.
         AssetTypes = Enum.GetValues<DamAssetType>()
-            .Cast<DamAssetType>()
             .Select(x =>
             {
                 return new AssetType(Enum.GetName(x), x);

@@ -221,7 +221,7 @@ internal class DamContentController : RestControllerBase
             // Validate Id is required and must be a valid GUID
             if (string.IsNullOrEmpty(damAssetRequest.Id))
             {
-                errors.Add($"Asset with empty Id was skipped");
+                errors.Add("Asset with empty Id was skipped");
                 continue;
             }
 

@@ -163,7 +163,7 @@ internal class DamContentStore : RestControllerBase
         {
             if (string.IsNullOrEmpty(damAssetRequest.Id))
             {
-                errors.Add($"Asset with empty Id was skipped");
+                errors.Add("Asset with empty Id was skipped");
                 continue;
             }
 

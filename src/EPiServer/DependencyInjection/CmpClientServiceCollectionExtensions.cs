@@ -17,7 +17,7 @@ namespace EPiServer.DependencyInjection;
 
 internal static class CmpClientServiceCollectionExtensions
 {
-	internal static readonly string CmpClientSectionPath = $"Optimizely:Cmp:Client";
+	internal static readonly string CmpClientSectionPath = "Optimizely:Cmp:Client";
 
 	/// <summary>
 	/// Adds the CMP (Content Management Platform) client services to the specified IServiceCollection.

@@ -101,9 +101,8 @@ namespace EPiServer.Cms.DamIntegration.UI.Service.Upload
         {
             var cmpOptions = await _cmpOptionsFactory.CreateAsync();
             // Only the first option set is used; an empty set throws instead of returning null.
-            var cmpClientOptions = cmpOptions.FirstOrDefault() ??
-                                   throw new InvalidOperationException("No CMP client options found");
-            return cmpClientOptions;
+            return cmpOptions.FirstOrDefault() ??
+                   throw new InvalidOperationException("No CMP client options found");
         }
 
         private async Task<string> UploadStream(CmpClientOptions cmpClientOptions, Stream stream, string name)
@@ -141,21 +140,19 @@ namespace EPiServer.Cms.DamIntegration.UI.Service.Upload
 
             //Create asset, sending the CMP Key back, name and folder
 
-            var cmpAssetPostDto = await _cmpClient.SendAsync<CmpAssetPostResultDto?>(
+            return await _cmpClient.SendAsync<CmpAssetPostResultDto?>(
                 cmpClientOptions, "assets", HttpMethod.Post, new
                 {
                     key,
                     title = assetName,
                     folder_id = folderId,
                 });
-            return cmpAssetPostDto;
         }
 
         private async Task<CmpUploadUrlDto?> GetUploadUrl(CmpClientOptions cmpClientOptions)
         {
-            var cmpUploadUrlDto = await _cmpClient.SendAsync<CmpUploadUrlDto?>(cmpClientOptions,
+            return await _cmpClient.SendAsync<CmpUploadUrlDto?>(cmpClientOptions,
                 "upload-url", HttpMethod.Get, null);
-            return cmpUploadUrlDto;
         }
 
         private async Task UploadFormToCmp(string uploadUrl, Dictionary<string, object> uploadMetaFields, Stream stream, string name)

@@ -130,19 +130,19 @@ internal sealed class CmpClient : ICmpClient
 	/// <inheritdoc />
 	public async Task<T?> List<T>(object? extraData, CmpClientOptions? cmpClientOptions = null)
 	{
-		return await this.SendAsync<T>(cmpClientOptions, $"asset-lineages", HttpMethod.Get, extraData, CancellationToken.None);
+		return await this.SendAsync<T>(cmpClientOptions, "asset-lineages", HttpMethod.Get, extraData, CancellationToken.None);
 	}
 
 	/// <inheritdoc />
 	public async Task<T?> Track<T>(string assetId, object? extraData, CmpClientOptions? cmpClientOptions = null, CancellationToken cancellationToken = default)
 	{
-		return await this.SendAsync<T>(cmpClientOptions, $"assets/{assetId:N}/lineages", HttpMethod.Post, extraData, cancellationToken);
+		return await this.SendAsync<T>(cmpClientOptions, $"assets/{assetId}/lineages", HttpMethod.Post, extraData, cancellationToken);
 	}
 
 	/// <inheritdoc />
 	public async Task<T?> UnTrack<T>(string assetId, string trackingId, object? extraData, CmpClientOptions? cmpClientOptions = null, CancellationToken cancellationToken = default)
 	{
-		return await this.SendAsync<T>(cmpClientOptions, $"assets/{assetId:N}/lineages/{trackingId}", HttpMethod.Delete, extraData, cancellationToken);
+		return await this.SendAsync<T>(cmpClientOptions, $"assets/{assetId}/lineages/{trackingId}", HttpMethod.Delete, extraData, cancellationToken);
 	}
 
 	/// <inheritdoc />
@@ -238,7 +238,7 @@ internal sealed class CmpClient : ICmpClient
 			// 3600 keeps the token cached for 3570 seconds.
 			entry.AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(bearer.Expires_In - 30);
 
-			return new AuthenticationHeaderValue(bearer.Token_Type, bearer.Access_Token) ?? throw new InvalidOperationException("Failed to create AuthenticationHeaderValue.");
+			return new AuthenticationHeaderValue(bearer.Token_Type, bearer.Access_Token);
 		}) ?? throw new InvalidOperationException("Failed to retrieve access token.");
 	}
 }
