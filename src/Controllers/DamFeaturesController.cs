@@ -133,9 +133,9 @@ internal class DamFeaturesController : BaseController
             foreach (DamFeature feature in features)
             {
                 // Items of any other DamFeature type match neither branch and are ignored.
-                if (feature is DamActivateFeature baseFeature)
+                if (feature is DamActivateFeature activateFeature)
                 {
-                    await _damFeatureService.SaveAsync(baseFeature, cancellationToken);
+                    await _damFeatureService.SaveAsync(activateFeature, cancellationToken);
                 }
                 else if (feature is DamCmpSettingFeature cmpSetting)
                 {

@@ -30,14 +30,14 @@ public static class DamHtmlHelpers
         // The loader is resolved from the request's service provider; GetRequiredService throws if
         // no IContentLoader is registered there.
         var contentLoader = htmlHelper.ViewContext.HttpContext.RequestServices.GetRequiredService<IContentLoader>();
-        // The content is loaded as IContent, so the variable named image can hold any content
-        // type, and GetHtmlContent decides the markup.
-        if (!contentLoader.TryGet<IContent>(contentLink, out var image))
+        // The content is loaded as IContent, so it can be of any content type, and GetHtmlContent
+        // decides the markup.
+        if (!contentLoader.TryGet<IContent>(contentLink, out var content))
         {
             return HtmlString.Empty;
         }
 
-        return DAMAssetHtmlContentService.GetHtmlContent(image, additionalAttributes);
+        return DAMAssetHtmlContentService.GetHtmlContent(content, additionalAttributes);
     }
 
     public static IHtmlContent RenderTagWithMetadata<TModel>(this IHtmlHelper<TModel> htmlHelper,
@@ -51,11 +51,11 @@ public static class DamHtmlHelpers
         }
 
         var contentLoader = htmlHelper.ViewContext.HttpContext.RequestServices.GetRequiredService<IContentLoader>();
-        if (!contentLoader.TryGet<IContent>(contentGuid, out var image))
+        if (!contentLoader.TryGet<IContent>(contentGuid, out var content))
         {
             return HtmlString.Empty;
         }
 
-        return DAMAssetHtmlContentService.GetHtmlContent(image, additionalAttributes);
+        return DAMAssetHtmlContentService.GetHtmlContent(content, additionalAttributes);
     }
 }

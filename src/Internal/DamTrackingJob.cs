@@ -28,12 +28,12 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
     {
         internal const string GUID = "4b52d829-5c5e-4fea-9af0-c6a09805fefe";
         private readonly LocalizationService _localizationService;
-        private readonly IDamTrackingService _damService;
+        private readonly IDamTrackingService _damTrackingService;
         private CancellationTokenSource? _cancellationTokenSource;
         
-        public DamTrackingJob(IDamTrackingService damService, LocalizationService localizationService)
+        public DamTrackingJob(IDamTrackingService damTrackingService, LocalizationService localizationService)
         {
-            _damService = damService;
+            _damTrackingService = damTrackingService;
             _localizationService = localizationService;
             IsStoppable = true;
         }
@@ -49,7 +49,7 @@ namespace EPiServer.Cms.DamIntegration.UI.Internal
             {
                 // The async run is waited on synchronously because Execute must return a string.
                 // OnStatusChanged is passed in so the service can report progress while it runs.
-                var result = _damService.RunAsync(OnStatusChanged, cancellationTokenSource.Token).GetAwaiter().GetResult();
+                var result = _damTrackingService.RunAsync(OnStatusChanged, cancellationTokenSource.Token).GetAwaiter().GetResult();
 
                 // The message depends only on whether cancellation was requested, even if the run
                 // finished anyway. Both messages show the counts from the result.
