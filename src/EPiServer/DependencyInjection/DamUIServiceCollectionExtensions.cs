@@ -42,7 +42,7 @@ public static class DamUIServiceCollectionExtensions
 	/// </summary>
 	/// <param name="services">The service collection.</param>
 	/// <returns>The service collection.</returns>
-	public static Microsoft.Extensions.DependencyInjection.IServiceCollection AddDamUI(this IServiceCollection services)
+	public static IServiceCollection AddDamUI(this IServiceCollection services)
 	{
 		// Both delegates are no-ops, so all option values come from the configuration sections.
 		return services.AddDamUI(_ => { }, _ => { });
@@ -54,7 +54,7 @@ public static class DamUIServiceCollectionExtensions
 	/// <param name="services">The service collection.</param>
 	/// <param name="cmpClientOptions">The action to configure CMP client options.</param>
 	/// <returns>The service collection.</returns>
-	public static Microsoft.Extensions.DependencyInjection.IServiceCollection AddDamUI(this IServiceCollection services, Action<CmpClientOptions> cmpClientOptions)
+	public static IServiceCollection AddDamUI(this IServiceCollection services, Action<CmpClientOptions> cmpClientOptions)
 	{
 		return services.AddDamUI(_ => { }, cmpClientOptions);
 	}
@@ -65,7 +65,7 @@ public static class DamUIServiceCollectionExtensions
 	/// <param name="services">The service collection.</param>
 	/// <param name="configureOptions">The action to configure DAM UI options.</param>
 	/// <returns>The service collection.</returns>
-	public static Microsoft.Extensions.DependencyInjection.IServiceCollection AddDamUI(this IServiceCollection services, Action<DamUIOptions> configureOptions)
+	public static IServiceCollection AddDamUI(this IServiceCollection services, Action<DamUIOptions> configureOptions)
 	{
 		return services.AddDamUI(configureOptions, _ => { });
 	}
@@ -77,7 +77,7 @@ public static class DamUIServiceCollectionExtensions
 	/// <param name="configureOptions">The action to configure DAM UI options.</param>
 	/// <param name="cmpClientOptions">The action to configure CMP client options.</param>
 	/// <returns>The service collection.</returns>
-	public static Microsoft.Extensions.DependencyInjection.IServiceCollection AddDamUI(this IServiceCollection services, Action<DamUIOptions> configureOptions, Action<CmpClientOptions> cmpClientOptions)
+	public static IServiceCollection AddDamUI(this IServiceCollection services, Action<DamUIOptions> configureOptions, Action<CmpClientOptions> cmpClientOptions)
 	{
 		services.AddGraphCore();
 
